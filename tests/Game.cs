@@ -1,0 +1,44 @@
+using System.IO;
+using System.Linq;
+using BepInEx;
+using StandIn;
+using TheFifthBeacon;
+using UnityEngine;
+using Xunit;
+
+// The plug-in and Harmony's patches are process-wide: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace TheFifthBeacon.Tests
+{
+    /// <summary>The one shared start: a fresh config folder, the stand-in world, the plug-in loaded as
+    /// BepInEx loads it, and its first frame.</summary>
+    internal static class Game
+    {
+        internal const string Snapshot = Plugin.Id + ".snapshot.v1", Hello = Plugin.Id + ".hello.v1", RemoveRequest = Plugin.Id + ".remove.v1";
+
+        internal static Plugin Start(string config = null, long world = 1001, long player = 7)
+        {
+            Host.Quit();
+            Paths.ConfigPath = Directory.CreateTempSubdirectory("fifth-beacon").FullName;
+            if (config != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Id + ".cfg"), config);
+            Host.StartWorld(world, player);
+            Plugin plugin = Host.LoadPlugin<Plugin>();
+            Host.Frame();
+            return plugin;
+        }
+
+        internal static bool Shown(string text) => Host.Lines.Any(l => l.Contains(text));
+
+        /// <summary>Alt+F8 with the camera pitched down toward a point on the ground.</summary>
+        internal static void AimPlace(float pitch = 60, float yaw = 0)
+        {
+            GameCamera.instance.transform.rotation = Quaternion.Euler(pitch, yaw, 0);
+            Host.Press(KeyCode.LeftAlt, KeyCode.F8);
+            Host.Frame();
+            Host.Run(.6f);
+        }
+
+        internal static string SavePath(long world = 1001, long player = 7) => Path.Combine(Paths.ConfigPath, "TheFifthBeacon", world + "_" + player + ".dat");
+    }
+}

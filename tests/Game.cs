@@ -39,6 +39,22 @@ namespace TheFifthBeacon.Tests
             Host.Run(.6f);
         }
 
+        /// <summary>The large map open, the pointer over it at world point (x, z).</summary>
+        internal static void PointAtMap(float x, float z)
+        {
+            Minimap map = Minimap.instance;
+            map.m_mode = Minimap.MapMode.Large;
+            Host.Pointer = new Vector2((x / map.m_worldSize + .5f) * Screen.width, (z / map.m_worldSize + .5f) * Screen.height);
+        }
+
+        internal static void MapPlace(float x, float z)
+        {
+            PointAtMap(x, z);
+            Host.Press(KeyCode.LeftAlt, KeyCode.Mouse2);
+            Host.Frame();
+            Host.Run(.6f);
+        }
+
         internal static string SavePath(long world = 1001, long player = 7) => Path.Combine(Paths.ConfigPath, "TheFifthBeacon", world + "_" + player + ".dat");
     }
 }

@@ -55,6 +55,18 @@ namespace TheFifthBeacon.Tests
             Host.Run(.6f);
         }
 
+        internal static GameObject Ui => GameObject.Find("FifthBeacon UI");
+
+        /// <summary>Clicks the shown button that reads the given text.</summary>
+        internal static void Click(string caption)
+        {
+            Ui.GetComponentsInChildren<UnityEngine.UI.Button>().Single(b => b.GetComponentInChildren<TMPro.TMP_Text>().text == caption).onClick.Invoke();
+            Host.Frame();
+        }
+
+        /// <summary>The shown text under the window's canvas that contains the given text.</summary>
+        internal static TMPro.TMP_Text UiText(string text) => Ui.GetComponentsInChildren<TMPro.TMP_Text>().FirstOrDefault(t => t.text.Contains(text));
+
         internal static string SavePath(long world = 1001, long player = 7) => Path.Combine(Paths.ConfigPath, "TheFifthBeacon", world + "_" + player + ".dat");
     }
 }

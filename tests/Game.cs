@@ -17,12 +17,13 @@ namespace TheFifthBeacon.Tests
     {
         internal const string Snapshot = Plugin.Id + ".snapshot.v1", Hello = Plugin.Id + ".hello.v1", RemoveRequest = Plugin.Id + ".remove.v1";
 
-        internal static Plugin Start(string config = null, long world = 1001, long player = 7)
+        internal static Plugin Start(string config = null, long world = 1001, long player = 7, System.Action before = null, string folder = null)
         {
             Host.Quit();
-            Paths.ConfigPath = Directory.CreateTempSubdirectory("fifth-beacon").FullName;
+            Paths.ConfigPath = folder ?? Directory.CreateTempSubdirectory("fifth-beacon").FullName;
             if (config != null) File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.Id + ".cfg"), config);
             Host.StartWorld(world, player);
+            before?.Invoke();
             Plugin plugin = Host.LoadPlugin<Plugin>();
             Host.Frame();
             return plugin;
@@ -67,6 +68,16 @@ namespace TheFifthBeacon.Tests
         /// <summary>The shown text under the window's canvas that contains the given text.</summary>
         internal static TMPro.TMP_Text UiText(string text) => Ui.GetComponentsInChildren<TMPro.TMP_Text>().FirstOrDefault(t => t.text.Contains(text));
 
-        internal static string SavePath(long world = 1001, long player = 7) => Path.Combine(Paths.ConfigPath, "TheFifthBeacon", world + "_" + player + ".dat");
+        internal static string SavePath => Path.Combine(Paths.ConfigPath, "TheFifthBeacon", "1001_7.dat");
+
+        internal static void WriteSave(string text)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(SavePath));
+            File.WriteAllText(SavePath, text);
+        }
+
+        internal static int Sent(string method) => ZRoutedRpc.instance.m_sent.Count(s => s.Method == method);
+
+        internal static Snapshot LastSent(string method = Snapshot) => BeaconCodec.Decode((string)ZRoutedRpc.instance.m_sent.Last(s => s.Method == method).Parameters[0]);
     }
 }

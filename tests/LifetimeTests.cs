@@ -50,8 +50,8 @@ namespace TheFifthBeacon.Tests
             Game.MapPlace(1, 1);
             plugin.Visibility = Visibility.Public;
             Game.MapPlace(2, 2);
-            Assert.True(File.Exists(Game.SavePath() + ".bak"));
-            Snapshot saved = BeaconCodec.Decode(File.ReadAllText(Game.SavePath()));
+            Assert.True(File.Exists(Game.SavePath + ".bak"));
+            Snapshot saved = BeaconCodec.Decode(File.ReadAllText(Game.SavePath));
             Assert.Equal(plugin.Local[0].Id, saved.Records.Single().Id);
 
             plugin = Game.Start(player: 8);
@@ -59,15 +59,9 @@ namespace TheFifthBeacon.Tests
             plugin = Game.Start(world: 2002);
             Assert.Empty(plugin.Local);
 
-            // Keep the same config folder, as the same game install does.
-            string folder = BepInEx.Paths.ConfigPath;
-            Host.Quit();
-            BepInEx.Paths.ConfigPath = folder;
-            Directory.CreateDirectory(Path.GetDirectoryName(Game.SavePath()));
-            File.WriteAllText(Game.SavePath(), BeaconCodec.Encode(new Snapshot { World = 1001, Owner = "", Records = saved.Records.Concat(new[] { Expired() }).ToList() }));
-            Host.StartWorld();
-            plugin = Host.LoadPlugin<Plugin>();
-            Host.Frame();
+            // The same config folder, as the same game install has; an expired record is left out.
+            string expired = BeaconCodec.Encode(new Snapshot { World = 1001, Owner = "", Records = saved.Records.Concat(new[] { Expired() }).ToList() });
+            plugin = Game.Start(folder: BepInEx.Paths.ConfigPath, before: () => Game.WriteSave(expired));
             Assert.Equal(saved.Records.Single().Id, plugin.Local.Single().Id);
             Assert.True(Game.Shown("saved private markers=1"));
         }
@@ -85,17 +79,11 @@ namespace TheFifthBeacon.Tests
         {
             foreach (string content in new[] { "not a snapshot", BeaconCodec.Encode(new Snapshot { World = 2002, Owner = "" }) })
             {
-                Host.Quit();
-                BepInEx.Paths.ConfigPath = Directory.CreateTempSubdirectory("fifth-beacon").FullName;
-                Directory.CreateDirectory(Path.GetDirectoryName(Game.SavePath()));
-                File.WriteAllText(Game.SavePath(), content);
-                Host.StartWorld();
-                Plugin plugin = Host.LoadPlugin<Plugin>();
-                Host.Frame();
+                Plugin plugin = Game.Start(before: () => Game.WriteSave(content));
                 Assert.True(plugin.Active);
                 Assert.Empty(plugin.Local);
                 Assert.True(Game.Shown("[Warning:The Fifth Beacon] Unreadable marker data preserved for diagnosis"));
-                string copy = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(Game.SavePath()), "*.unreadable-*"));
+                string copy = Assert.Single(Directory.GetFiles(Path.GetDirectoryName(Game.SavePath), "*.unreadable-*"));
                 Assert.Equal(content, File.ReadAllText(copy));
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -60,6 +61,72 @@ namespace TheFifthBeacon.Tests
             Assert.Equal("abc", BeaconRules.CleanLabel("a<b>c"));
             Assert.Equal("ab", BeaconRules.CleanLabel("a\tb\n"));
             Assert.Equal(new string('x', 48), BeaconRules.CleanLabel(new string('x', 60)));
+        }
+    
+
+        static Snapshot Snap(long world, long revision, params BeaconRecord[] records) =>
+            new Snapshot { World = world, Revision = revision, Owner = "Ann", Records = records.ToList() };
+
+        [Fact]
+        public void CodecRoundTripsAndRefusesMalformedPackets()
+        {
+            BeaconRecord a = SharingTests.Public(allowRemoval: true);
+            a.Label = "Gate"; a.Yaw = 90; a.Clock = LifetimeClock.GameTime; a.Expires = 1234.5; a.Colour = 3; a.MapPlaced = true;
+            Snapshot back = BeaconCodec.Decode(BeaconCodec.Encode(Snap(1001, 7, a)));
+            Assert.Equal((1001L, 7L, "Ann"), (back.World, back.Revision, back.Owner));
+            BeaconRecord b = back.Records.Single();
+            Assert.Equal((a.Id, a.Label, a.X, a.Y, a.Z, a.Yaw, a.Kind, a.Visibility, a.Clock, a.Expires, a.Created, a.Colour, a.AllowRemoval, a.MapPlaced),
+                (b.Id, b.Label, b.X, b.Y, b.Z, b.Yaw, b.Kind, b.Visibility, b.Clock, b.Expires, b.Created, b.Colour, b.AllowRemoval, b.MapPlaced));
+
+            Assert.Throws<InvalidDataException>(() => BeaconCodec.Encode(Snap(1, 1, Enumerable.Range(0, 21).Select(_ => Record()).ToArray())));
+            BeaconRecord invalid = Record();
+            invalid.Colour = 9;
+            Assert.Throws<InvalidDataException>(() => BeaconCodec.Encode(Snap(1, 1, invalid)));
+
+            byte[] Raw(Snapshot s) => Convert.FromBase64String(BeaconCodec.Encode(s));
+            void Refused(byte[] raw) => Assert.Throws<InvalidDataException>(() => BeaconCodec.Decode(Convert.ToBase64String(raw)));
+            byte[] version = Raw(Snap(1, 1)); version[0] = 2; Refused(version);
+            Refused(Raw(Snap(1, -1)));
+            byte[] owner = Raw(Snap(1, 1)); owner[21] = (byte)'<'; Refused(owner);
+            foreach (int count in new[] { -1, 21 })
+            {
+                byte[] counted = Raw(Snap(1, 1));
+                BitConverter.GetBytes(count).CopyTo(counted, 24);
+                Refused(counted);
+            }
+            Refused(Raw(Snap(1, 1, a, a.Copy())));
+            Refused(Raw(Snap(1, 1)).Concat(new byte[1]).ToArray());
+            Refused(new byte[BeaconRules.MaxPacketBytes + 1]);
+            Assert.Throws<InvalidDataException>(() => BeaconCodec.Decode(new string('A', 32 * 1024 + 4)));
+            Assert.Throws<InvalidDataException>(() => BeaconCodec.Decode(""));
+        }
+
+        [Fact]
+        public void RegistryAcceptsOnlyNewerPublicSnapshotsOfThisWorldWithinItsCaps()
+        {
+            var registry = new RemoteRegistry();
+            Assert.False(registry.Accept(1, Snap(2, 1), 1, 0));
+            Assert.False(registry.Accept(0, Snap(1, 1), 1, 0));
+            Assert.False(registry.Accept(1, Snap(1, 1, Record()), 1, 0));
+            Assert.True(registry.Accept(1, Snap(1, 5, SharingTests.Public()), 1, 0));
+            Assert.False(registry.Accept(1, Snap(1, 4), 1, 1));
+            Assert.True(registry.Accept(1, Snap(1, 5), 1, 10));
+            registry.Prune(55);
+            Assert.Single(registry.Peers);
+            registry.Prune(55.5);
+            Assert.Empty(registry.Peers);
+            Assert.False(registry.Accept(1, Snap(1, 4), 1, 60));
+
+            registry.Clear();
+            for (long sender = 1; sender <= 64; sender++) Assert.True(registry.Accept(sender, Snap(1, 1), 1, 0));
+            Assert.False(registry.Accept(65, Snap(1, 1), 1, 0));
+            for (long sender = 65; sender <= 256; sender++)
+            {
+                registry.Prune(sender * 100);
+                Assert.True(registry.Accept(sender, Snap(1, 1), 1, sender * 100));
+            }
+            registry.Prune(1e6);
+            Assert.False(registry.Accept(257, Snap(1, 1), 1, 1e6));
         }
     }
 }

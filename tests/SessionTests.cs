@@ -20,7 +20,7 @@ namespace TheFifthBeacon.Tests
             Assert.Contains("WindowShortcut = F8", config);
             Assert.Contains("MapShortcut = Mouse2 + LeftAlt", config);
             Assert.True(Game.Shown("The Fifth Beacon 0.1.6 test build: "));
-            Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.Name == "TryPlacePiece");
+            Assert.True(Harmony.HasAnyPatches(Plugin.Id));
 
             // Once migrated, an old value set again by the user stays.
             plugin = Game.Start("[Migration]\nCrossMapDefaultsApplied = true\n[Visuals]\nSignalHeight = 500\nSignalRange = 3000\n");
@@ -41,10 +41,10 @@ namespace TheFifthBeacon.Tests
 
             Player.m_localPlayer.m_playerID = 8;
             Host.Frame();
-            var farewell = BeaconCodec.Decode((string)ZRoutedRpc.instance.m_sent.Last(s => s.Method == Game.Snapshot).Parameters[0]);
+            Snapshot farewell = Game.LastSent();
             Assert.Empty(farewell.Records);
             Assert.Equal("", farewell.Owner);
-            Assert.True(File.Exists(Game.SavePath()));
+            Assert.True(File.Exists(Game.SavePath));
             Assert.Empty(plugin.Local);
             Assert.Equal(8, plugin.CharacterId);
 

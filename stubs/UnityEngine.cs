@@ -308,9 +308,8 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 }
     public sealed class Texture2D : Object
     {
-        public readonly int width, height;
         Color[] pixels;
-        public Texture2D(int width, int height, TextureFormat format, bool mipChain) { this.width = width; this.height = height; }
+        public Texture2D(int width, int height, TextureFormat format, bool mipChain) => pixels = new Color[width * height];
         public void SetPixels(Color[] colours) => pixels = (Color[])colours.Clone();
         public void Apply() { }
     }

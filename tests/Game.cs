@@ -29,14 +29,20 @@ namespace TheFifthBeacon.Tests
             return plugin;
         }
 
+        /// <summary>The keys go down together for one frame.</summary>
+        internal static void Press(params KeyCode[] keys)
+        {
+            Host.Press(keys);
+            Host.Frame();
+        }
+
         internal static bool Shown(string text) => Host.Lines.Any(l => l.Contains(text));
 
         /// <summary>Alt+F8 with the camera pitched down toward a point on the ground.</summary>
         internal static void AimPlace(float pitch = 60, float yaw = 0)
         {
             GameCamera.instance.transform.rotation = Quaternion.Euler(pitch, yaw, 0);
-            Host.Press(KeyCode.LeftAlt, KeyCode.F8);
-            Host.Frame();
+            Press(KeyCode.LeftAlt, KeyCode.F8);
             Host.Run(.6f);
         }
 
@@ -51,8 +57,7 @@ namespace TheFifthBeacon.Tests
         internal static void MapPlace(float x, float z)
         {
             PointAtMap(x, z);
-            Host.Press(KeyCode.LeftAlt, KeyCode.Mouse2);
-            Host.Frame();
+            Press(KeyCode.LeftAlt, KeyCode.Mouse2);
             Host.Run(.6f);
         }
 
@@ -78,6 +83,6 @@ namespace TheFifthBeacon.Tests
 
         internal static int Sent(string method) => ZRoutedRpc.instance.m_sent.Count(s => s.Method == method);
 
-        internal static Snapshot LastSent(string method = Snapshot) => BeaconCodec.Decode((string)ZRoutedRpc.instance.m_sent.Last(s => s.Method == method).Parameters[0]);
+        internal static Snapshot LastSent() => BeaconCodec.Decode((string)ZRoutedRpc.instance.m_sent.Last(s => s.Method == Snapshot).Parameters[0]);
     }
 }

@@ -104,10 +104,8 @@ namespace TheFifthBeacon.Tests
         public void ShiftF8CyclesTheNextColour()
         {
             Plugin plugin = Game.Start();
-            Host.Press(KeyCode.LeftShift, KeyCode.F8);
-            Host.Frame();
-            Host.Press(KeyCode.LeftShift, KeyCode.F8);
-            Host.Frame();
+            Game.Press(KeyCode.LeftShift, KeyCode.F8);
+            Game.Press(KeyCode.LeftShift, KeyCode.F8);
             Assert.True(Game.Shown("Fifth Beacon: Next colour: Fire"));
             Assert.True(Game.Shown("Fifth Beacon: Next colour: Water"));
             Assert.False(plugin.Window.Open);
@@ -133,11 +131,9 @@ namespace TheFifthBeacon.Tests
         {
             Plugin plugin = Game.Start();
             Game.PointAtMap(10, 10);
-            Host.Press(KeyCode.LeftAlt, KeyCode.Mouse2);
-            Host.Frame();
+            Game.Press(KeyCode.LeftAlt, KeyCode.Mouse2);
             Host.Run(.3f);
-            Host.Press(KeyCode.LeftAlt, KeyCode.Mouse2);
-            Host.Frame();
+            Game.Press(KeyCode.LeftAlt, KeyCode.Mouse2);
             Assert.Single(plugin.Local);
 
             Host.Run(.6f);

@@ -12,8 +12,7 @@ namespace TheFifthBeacon.Tests
         static Plugin OpenWindow(string config = null)
         {
             Plugin plugin = Game.Start(config);
-            Host.Press(KeyCode.F8);
-            Host.Frame();
+            Game.Press(KeyCode.F8);
             return plugin;
         }
 
@@ -40,11 +39,9 @@ namespace TheFifthBeacon.Tests
             Assert.True(plugin.AllowPeerRemoval.Value);
             Assert.NotNull(Game.UiText("remove new public beacons: YES"));
 
-            Host.Press(KeyCode.F8);
-            Host.Frame();
+            Game.Press(KeyCode.F8);
             Assert.False(plugin.Window.Open);
-            Host.Press(KeyCode.F8);
-            Host.Frame();
+            Game.Press(KeyCode.F8);
             Game.Click("X");
             Assert.False(plugin.Window.Open);
         }
@@ -165,25 +162,20 @@ namespace TheFifthBeacon.Tests
         public void ShortcutsNeedTheirExactChordAndNoTextEntry()
         {
             Plugin plugin = Game.Start();
-            Host.Press(KeyCode.LeftAlt, KeyCode.F8);
-            Host.Frame();
-            Host.Press(KeyCode.LeftShift, KeyCode.F8);
-            Host.Frame();
-            Host.Press(KeyCode.LeftControl, KeyCode.F8);
-            Host.Frame();
+            Game.Press(KeyCode.LeftAlt, KeyCode.F8);
+            Game.Press(KeyCode.LeftShift, KeyCode.F8);
+            Game.Press(KeyCode.LeftControl, KeyCode.F8);
             Assert.False(plugin.Window.Open);
 
             TextInput.instance.RequestText(new BeaconLabelReceiver("none"), "Label", 48);
-            Host.Press(KeyCode.F8);
-            Host.Frame();
+            Game.Press(KeyCode.F8);
             Assert.False(plugin.Window.Open);
             TextInput.instance.OnEnter();
             Host.Frame();
 
             plugin.Window.Open = true;
             GameObject.Find("Beacon label").GetComponent<TMP_InputField>().ActivateInputField();
-            Host.Press(KeyCode.F8);
-            Host.Frame();
+            Game.Press(KeyCode.F8);
             Assert.True(plugin.Window.Open);
         }
     }

@@ -156,6 +156,14 @@ namespace TheFifthBeacon.Tests
             Assert.False(Player.m_localPlayer.GetComponent<PlayerController>().TakeInput());
             Host.ReleaseButton("Attack");
             Assert.True(Player.m_localPlayer.GetComponent<PlayerController>().TakeInput());
+
+            // A session that ends with the window open leaves the new session's input free.
+            Game.Press(KeyCode.F8);
+            Host.Run(.3f);
+            Player.m_localPlayer.m_playerID = 8;
+            Host.Frame();
+            Assert.True(plugin.Active);
+            Assert.True(Player.m_localPlayer.GetComponent<PlayerController>().TakeInput() && ZInput.GetButton("Jump"));
         }
 
         [Fact]

@@ -34,17 +34,17 @@ namespace TheFifthBeacon
             {
                 // The object name is how IsOurs and Place later recognise the kind, so it must
                 // stay in step with those prefixes.
-                GameObject stable = new((int)kind == 0
+                GameObject template = new(kind == BeaconKind.Signal
                     ? "TY_FifthBeaconSignal"
                     : "TY_FifthBeaconLighthouse");
-                stable.transform.SetParent(cache.transform, false);
-                stable.layer = LayerMask.NameToLayer("piece");
+                template.transform.SetParent(cache.transform, false);
+                template.layer = LayerMask.NameToLayer("piece");
                 GameObject visual = UnityEngine.Object.Instantiate(p.Visuals.Template(kind),
-                    stable.transform, false);
+                    template.transform, false);
                 visual.SetActive(true);
 
-                Piece piece = stable.AddComponent<Piece>();
-                piece.m_name = (int)kind == 0 ? "The Fifth Beacon" : "Fifth Harbour Beacon";
+                Piece piece = template.AddComponent<Piece>();
+                piece.m_name = kind == BeaconKind.Signal ? "The Fifth Beacon" : "Fifth Harbour Beacon";
                 piece.m_description = "Free navigation marker. " + p.MenuKey.Value +
                     ": colour, privacy and lifetime. Remove using its map pin or beacon manager. "
                     + "Visible only to mod users.";
@@ -75,12 +75,12 @@ namespace TheFifthBeacon
 
                 // The collider gives the placement ghost a body of about player height, standing
                 // on its base with its centre 0.9 up.
-                BoxCollider guide = stable.AddComponent<BoxCollider>();
+                BoxCollider guide = template.AddComponent<BoxCollider>();
                 guide.size = new Vector3(.8f, 1.8f, .8f);
                 guide.center = Vector3.up * .9f;
 
-                Pieces.Add(stable);
-                Table.m_pieces.Add(stable);
+                Pieces.Add(template);
+                Table.m_pieces.Add(template);
             }
             // Refreshes the local player's build list so the new pieces show at once rather than
             // on the next native refresh.

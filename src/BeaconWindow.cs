@@ -105,7 +105,7 @@ internal sealed class BeaconWindow {
         // panel.
         var selected=Selected();UpdateGuide(selected);if(!open)return;
         // Re-clamps every refresh so a resolution change cannot leave the panel off-screen.
-        BeaconTitleDrag.Clamp(panel!);
+        BeaconTitleDrag.Clamp(panel);
         summary.text=$"{(p.Kind==BeaconKind.Signal?"SIGNAL":"LIGHTHOUSE")}  |  {p.Visibility.ToString().ToUpperInvariant()}  |  {BeaconVisuals.ColourNames[p.Colour]}\nLifetime: {(p.Clock==LifetimeClock.Permanent?"Permanent":p.Lifetime.ToString("0.##")+(p.Clock==LifetimeClock.GameTime?" game day(s)":" seconds"))}";
         permissionText.text="Allow other players to remove new public beacons: "+(p.AllowPeerRemoval.Value?"YES":"NO");
         // Own beacons (Owner 0) sort first, then oldest first; pages round up, e.g. 11 beacons

@@ -10,9 +10,9 @@ namespace TheFifthBeacon
     {
         private readonly string id;
 
-        internal BeaconLabelReceiver(string value)
+        internal BeaconLabelReceiver(string beaconId)
         {
-            id = value;
+            id = beaconId;
         }
 
         public string GetText()
@@ -31,7 +31,7 @@ namespace TheFifthBeacon
         {
             Plugin plugin = Plugin.Instance;
             // Edits are dropped while the plugin is missing or inactive.
-            if (!(bool)plugin || !plugin.Active)
+            if (!plugin || !plugin.Active)
             {
                 return;
             }

@@ -360,9 +360,9 @@ namespace TheFifthBeacon
                 if(!shader)throw new InvalidOperationException("No supported beam shader available.");
                 beamMaterial=new Material(shader){name="FifthBeacon shared light"};
             }
-            GameObject line_object=new GameObject(name);
-            line_object.transform.SetParent(parent,false);
-            var line=line_object.AddComponent<LineRenderer>();
+            GameObject lineObject=new GameObject(name);
+            lineObject.transform.SetParent(parent,false);
+            var line=lineObject.AddComponent<LineRenderer>();
             line.sharedMaterial=beamMaterial;
             line.useWorldSpace=false;line.positionCount=2;line.startWidth=start;line.endWidth=end;
             line.shadowCastingMode=UnityEngine.Rendering.ShadowCastingMode.Off;line.receiveShadows=false;

@@ -60,7 +60,7 @@ namespace TheFifthBeacon
             BuildPlacement = Config.Bind("Placement", "AllowBuildMenu", true, "Add two free visual-marker pieces to the hammer. Restart after editing this setting.");
             MapPlacement = Config.Bind("Placement", "AllowMapPlacement", true, "Allow map placement with MapShortcut; existing markers remain removable.");
             AimPlacement = Config.Bind("Placement", "AllowAimPlacement", true, "Allow AimShortcut to place at the surface under the crosshair within 100 metres. Also works in no-map worlds.");
-            Maximum = Config.Bind("Placement", "MaximumBeacons", 5, new ConfigDescription("Combined personal/private and public markers owned by this character. Lighthouse markers count too.", new AcceptableValueRange<int>(1, 20)));
+            Maximum = Config.Bind("Placement", "MaximumBeacons", 5, new ConfigDescription("Combined personal/private and public markers owned by this character. Lighthouse markers count too.", new AcceptableValueRange<int>(1, BeaconRules.MaxRecords)));
             AtLimit = Config.Bind("Placement", "AtLimit", LimitBehaviour.ReplaceOldest, "ReplaceOldest moves your oldest slot to the new location; Reject preserves all existing markers.");
             DefaultVisibility = Config.Bind("Sharing", "DefaultVisibility", Visibility.Private, "Private stays on your computer. Public is shared with clients using this mod, without requiring a server plugin.");
             ReceivePublic = Config.Bind("Sharing", "ReceivePublicBeacons", true, "Display other mod users' public beacons. No terrain exploration is shared.");

@@ -190,7 +190,7 @@ namespace TheFifthBeacon
                 "OnMapDblClick", "OnMapMiddleClick", "RemovePinUnderPointer" })
                 yield return AccessTools.Method(typeof(Minimap), name);
         }
-        static bool Prefix(System.Reflection.MethodBase __originalMethod)
+        static bool Prefix(MethodBase __originalMethod)
         {
             Plugin plugin = Plugin.Instance;
             if (!plugin || !plugin.Active) return true;

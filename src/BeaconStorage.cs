@@ -33,8 +33,7 @@ namespace TheFifthBeacon
         }
         internal static bool Valid(BeaconRecord r)
         {
-            Guid parsed;
-            return r != null && Guid.TryParseExact(r.Id, "N", out parsed) && r.Label != null && r.Label.Length <= 48 && !r.Label.Any(c => char.IsControl(c) || c == '<' || c == '>') &&
+            return r != null && Guid.TryParseExact(r.Id, "N", out _) && r.Label != null && r.Label.Length <= 48 && !r.Label.Any(c => char.IsControl(c) || c == '<' || c == '>') &&
                    Finite(r.X) && Finite(r.Y) && Finite(r.Z) && Finite(r.Yaw) && Math.Abs(r.X) <= 20000 && Math.Abs(r.Z) <= 20000 && r.Y >= -1000 && r.Y <= 5000 &&
                    Enum.IsDefined(typeof(BeaconKind), r.Kind) && Enum.IsDefined(typeof(Visibility), r.Visibility) && Enum.IsDefined(typeof(LifetimeClock), r.Clock) &&
                    Finite(r.Expires) && r.Expires >= 0 && Finite(r.Created) && r.Created >= 0 && r.Colour >= 0 && r.Colour < ColourCount;

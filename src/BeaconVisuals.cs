@@ -298,7 +298,7 @@ namespace TheFifthBeacon
             e.Root.transform.rotation=Quaternion.Euler(0,e.Record.Yaw,0);
             e.Target=new Vector3(e.Record.X,e.Record.Y,e.Record.Z);
             e.Born=Time.unscaledTime;
-            // Only a beacon placed on the map less than 3 NowUtc units ago plays the drop-in
+            // Only a beacon placed on the map less than 3 seconds ago plays the drop-in
             // animation.
             e.Falling=e.Record.MapPlaced&&BeaconRules.NowUtc-e.Record.Created<3;
             // Zero forces a surface sample on the next Sync.

@@ -75,9 +75,9 @@ namespace TheFifthBeacon
 
                 // The collider gives the placement ghost a body of about player height, standing
                 // on its base with its centre 0.9 up.
-                BoxCollider guide = template.AddComponent<BoxCollider>();
-                guide.size = new Vector3(.8f, 1.8f, .8f);
-                guide.center = Vector3.up * .9f;
+                BoxCollider collider = template.AddComponent<BoxCollider>();
+                collider.size = new Vector3(.8f, 1.8f, .8f);
+                collider.center = Vector3.up * .9f;
 
                 Pieces.Add(template);
                 Table.m_pieces.Add(template);
